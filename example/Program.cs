@@ -85,14 +85,6 @@ namespace Example
                 Location = value;
             }
         }
-
-        public override void SendUnknownResponseHeader(string name, string value)
-        {
-            if (name == "Location")
-            {
-                Location = value;
-            }
-        }
     }
 
     // The page SharePoint would give the part: the part's children go into the server form; the part itself is not rendered.

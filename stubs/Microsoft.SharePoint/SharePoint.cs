@@ -15,6 +15,7 @@ namespace Microsoft.SharePoint
     {
         internal readonly string Folder;
         private readonly SPUserToken userToken;
+        private SPWeb rootWeb;
 
         public SPSite(string requestUrl) : this(requestUrl, null)
         {
@@ -40,10 +41,9 @@ namespace Microsoft.SharePoint
                     }
                 }
             }
-            RootWeb = OpenWeb();
         }
 
-        public SPWeb RootWeb { get; }
+        public SPWeb RootWeb => rootWeb ?? (rootWeb = OpenWeb());
         public SPWeb[] AllWebs => new[] { OpenWeb() };
         internal string LoginName => userToken == null ? Environment.UserName : Encoding.UTF8.GetString(userToken.BinaryToken);
 
@@ -182,10 +182,12 @@ namespace Microsoft.SharePoint
         public SPListItemCollection GetItems(SPQuery query)
         {
             int after = query.ListItemCollectionPosition?.LastId ?? 0;
-            var found = Rows.Where(r => r.Key > after && query.Matches(r.Value)).ToList();
+            var filter = query.Filter();
+            var shows = query.Shows();
+            var found = Rows.Where(r => r.Key > after && filter(r.Value)).ToList();
             var page = query.RowLimit > 0 ? found.Take((int)query.RowLimit).ToList() : found;
             var items = new SPListItemCollection();
-            items.Items.AddRange(page.Select(r => new SPListItem(this, r.Key, query.Select(r.Value))));
+            items.Items.AddRange(page.Select(r => new SPListItem(this, r.Key, r.Value.Where(f => shows(f.Key)).ToDictionary(f => f.Key, f => f.Value))));
             if (page.Count < found.Count)
             {
                 items.ListItemCollectionPosition = new SPListItemCollectionPosition { LastId = page.Last().Key };
@@ -281,32 +283,27 @@ namespace Microsoft.SharePoint
         public SPListItemCollectionPosition ListItemCollectionPosition { get; set; }
         public SPQueryThrottleOption QueryThrottleMode { get; set; }
 
-        // The CAML of the files: an optional Where holding one BeginsWith on a text field.
-        internal bool Matches(Dictionary<string, object> fields)
+        // The CAML of the files: an optional Where holding one BeginsWith on a text field, read once per query.
+        internal Func<Dictionary<string, object>, bool> Filter()
         {
             XElement where = string.IsNullOrEmpty(Query) ? null : XElement.Parse("<Query>" + Query + "</Query>").Element("Where");
             if (where == null)
             {
-                return true;
+                return fields => true;
             }
             XElement condition = where.Elements().Single();
             if (condition.Name != "BeginsWith")
             {
                 throw new SPException("Unsupported CAML: " + condition.Name);
             }
-            string name = condition.Element("FieldRef").Attribute("Name").Value;
-            return fields.TryGetValue(name, out var value) &&
-                Convert.ToString(value).StartsWith(condition.Element("Value").Value, StringComparison.OrdinalIgnoreCase);
+            string name = condition.Element("FieldRef").Attribute("Name").Value, prefix = condition.Element("Value").Value;
+            return fields => fields.TryGetValue(name, out var value) && Convert.ToString(value).StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
 
-        internal Dictionary<string, object> Select(Dictionary<string, object> fields)
+        internal Func<string, bool> Shows()
         {
-            if (!ViewFieldsOnly)
-            {
-                return new Dictionary<string, object>(fields);
-            }
-            var names = Regex.Matches(ViewFields ?? "", "Name=[\"'](\\w+)").Cast<Match>().Select(m => m.Groups[1].Value);
-            return fields.Where(f => names.Contains(f.Key)).ToDictionary(f => f.Key, f => f.Value);
+            var names = Regex.Matches(ViewFields ?? "", "Name=[\"'](\\w+)").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+            return name => !ViewFieldsOnly || names.Contains(name);
         }
     }
 
