@@ -29,7 +29,6 @@ namespace Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
-            start.EnvironmentVariables["SP_STORE"] = store;
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();

@@ -87,7 +87,6 @@ namespace Microsoft.SharePoint.Client
     {
         private readonly ClientContext context;
         private readonly Func<SPList> path;
-        private SPList server;
 
         internal List(ClientContext context, Func<SPList> path)
         {
@@ -95,11 +94,15 @@ namespace Microsoft.SharePoint.Client
             this.path = path;
         }
 
-        internal SPList Server => server ?? (server = path());
+        internal SPList Server { get; private set; }
 
+        // Queued by GetByTitle or Add, then again by Load: the list is looked up or created once.
         internal override void Resolve()
         {
-            server = path();
+            if (Server == null)
+            {
+                Server = path();
+            }
         }
 
         public ListItem AddItem(ListItemCreationInformation parameters)
