@@ -62,23 +62,31 @@ namespace Tests
         }
 
         [Fact]
-        public void ConsoleCommitsOneOrderARunAndRollsBackTheTwoThatFailAtTheList()
+        public void ConsoleCommitsThreeOrdersARunAndRollsBackTheTwoThatFailAtTheList()
         {
             using (var postgres = new NpgsqlConnection("Host=localhost;Database=postgres;Username=orders;Password=orders"))
             {
                 postgres.Open();
                 new NpgsqlCommand("DROP DATABASE IF EXISTS \"OrdersDatabase\" WITH (FORCE)", postgres).ExecuteNonQuery();
             }
-            for (int run = 1; run <= 2; run++)
+            // Two runs update contact 1; a third, with the list renamed away, fails at it twice.
+            foreach (int count in new[] { 3, 6, 7 })
             {
                 string[] messages = Run("EvvaLor.SP2013.BestPractices.ConsoleApp").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                Assert.Equal(2, messages.Length);
+                Assert.Equal(count == 7 ? 2 : 0, messages.Length);
                 Assert.All(messages, m => Assert.Contains("does not exist", m));
                 using (var orders = new NpgsqlConnection("Host=localhost;Database=OrdersDatabase;Username=orders;Password=orders"))
                 {
                     orders.Open();
                     var command = new NpgsqlCommand("SELECT count(*) FROM \"Orders\" WHERE \"CustomerID\" = 'CUSTOMER01'", orders);
-                    Assert.Equal((long)run, command.ExecuteScalar());
+                    Assert.Equal((long)count, command.ExecuteScalar());
+                }
+                if (count == 6)
+                {
+                    SPList list = Web().Lists["Sample Contacts"];
+                    Assert.Equal("Last Name 0001" + string.Concat(Enumerable.Repeat(" - changed", 4)), list.GetItemById(1).Title);
+                    list.Title = "Gone";
+                    list.Update();
                 }
             }
         }
@@ -98,14 +106,11 @@ namespace Tests
         }
 
         [Fact]
-        public void AllowUnsafeUpdatesRenamesTheListOnceThenFailsAsItIsGone()
+        public void AllowUnsafeUpdatesAppendsChangedToTheListTitleOnEachLoad()
         {
             Assert.StartsWith("Status: 200", Run("Example", "AllowUnsafeUpdatesWebPart"));
-            Assert.Equal("Sample Contactschanged", Web().Lists["Sample Contactschanged"].Title);
-
-            string second = Run("Example", "AllowUnsafeUpdatesWebPart");
-            Assert.StartsWith("Status: 500", second);
-            Assert.Contains("ArgumentException", second);
+            Assert.StartsWith("Status: 200", Run("Example", "AllowUnsafeUpdatesWebPart"));
+            Assert.Equal("Sample Contactschangedchanged", Web().GetList("/sites/SolutionsCoding/Lists/Sample Contacts").Title);
         }
 
         [Fact]

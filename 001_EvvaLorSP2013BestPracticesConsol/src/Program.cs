@@ -143,7 +143,7 @@ namespace EvvaLor.SP2013.BestPractices.ConsoleApp
                     using (SPWeb web = site.OpenWeb())
                     {
                         SPList contactList = web.Lists["Sample Contacts"];
-                        SPListItem contactItem = contactList.GetItemById(0);
+                        SPListItem contactItem = contactList.GetItemById(1);
 
                         contactItem["Title"] = contactItem["Title"] + " - changed";
                         contactItem.Update();
@@ -158,6 +158,11 @@ namespace EvvaLor.SP2013.BestPractices.ConsoleApp
             {
                 Console.WriteLine(ex.Message);
                 dbContextTransaction.Rollback();
+            }
+            finally
+            {
+                dbContextTransaction.Dispose();
+                context.Dispose();
             }
         }
 
@@ -181,7 +186,7 @@ namespace EvvaLor.SP2013.BestPractices.ConsoleApp
                         using (SPWeb web = site.OpenWeb())
                         {
                             SPList contactList = web.Lists["Sample Contacts"];
-                            SPListItem contactItem = contactList.GetItemById(0);
+                            SPListItem contactItem = contactList.GetItemById(1);
 
                             contactItem["Title"] = contactItem["Title"] + " - changed";
                             contactItem.Update();

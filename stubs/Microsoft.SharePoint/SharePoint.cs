@@ -13,7 +13,7 @@ namespace Microsoft.SharePoint
 {
     public class SPSite : IDisposable
     {
-        internal readonly string Folder;
+        internal readonly string Folder, ServerRelativeUrl;
         private readonly SPUserToken userToken;
         private SPWeb rootWeb;
 
@@ -27,7 +27,8 @@ namespace Microsoft.SharePoint
             // The host name is ignored: /sites/<name>/... opens the site <name>, any other path the root site.
             string[] path = new Uri(requestUrl).AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             string store = Environment.GetEnvironmentVariable("SP_STORE") ?? Path.Combine(Path.GetTempPath(), "sp_store");
-            Folder = Path.Combine(store, path.Length > 1 && path[0] == "sites" ? "sites_" + path[1] : "root");
+            ServerRelativeUrl = path.Length > 1 && path[0] == "sites" ? "/sites/" + path[1] : "";
+            Folder = Path.Combine(store, ServerRelativeUrl == "" ? "root" : "sites_" + path[1]);
             if (!Directory.Exists(Folder))
             {
                 Directory.CreateDirectory(Folder);
@@ -68,7 +69,14 @@ namespace Microsoft.SharePoint
         public SPSite Site { get; }
         public SPListCollection Lists { get; }
         public bool AllowUnsafeUpdates { get; set; }
+        public string ServerRelativeUrl => Site.ServerRelativeUrl == "" ? "/" : Site.ServerRelativeUrl;
         public SPUser CurrentUser => new SPUser(Site.LoginName);
+
+        // A list's URL is given at its creation and stays when its title changes.
+        public SPList GetList(string strUrl)
+        {
+            return Lists.Find(l => Site.ServerRelativeUrl + "/" + l.Url == strUrl) ?? throw new FileNotFoundException("List '" + strUrl + "' does not exist.");
+        }
 
         internal void CheckUpdate()
         {
@@ -95,18 +103,20 @@ namespace Microsoft.SharePoint
             foreach (string line in File.ReadAllLines(Index))
             {
                 string[] parts = line.Split('\t');
-                lists.Add(new SPList(web, lists.Count, parts[0], parts[1]));
+                lists.Add(new SPList(web, lists.Count, parts[0], parts[1], parts[2]));
             }
         }
 
         private string Index => Path.Combine(web.Site.Folder, "lists.txt");
 
         public SPList this[string title] =>
-            lists.Find(l => l.Title == title) ?? throw new ArgumentException("List '" + title + "' does not exist.");
+            Find(l => l.Title == title) ?? throw new ArgumentException("List '" + title + "' does not exist.");
+
+        internal SPList Find(Predicate<SPList> match) => lists.Find(match);
 
         public SPList Add(string title, int templateType)
         {
-            SPList list = new SPList(web, lists.Count, title, templateType.ToString());
+            SPList list = new SPList(web, lists.Count, title, templateType.ToString(), "Lists/" + title);
             lists.Add(list);
             Save();
             return list;
@@ -114,7 +124,7 @@ namespace Microsoft.SharePoint
 
         internal void Save()
         {
-            File.WriteAllLines(Index, lists.Select(l => l.Title + "\t" + l.Template));
+            File.WriteAllLines(Index, lists.Select(l => l.Title + "\t" + l.Template + "\t" + l.Url));
         }
     }
 
@@ -124,8 +134,9 @@ namespace Microsoft.SharePoint
         private SortedDictionary<int, Dictionary<string, object>> rows;
         private int lastId;
 
-        internal SPList(SPWeb web, int number, string title, string template)
+        internal SPList(SPWeb web, int number, string title, string template, string url)
         {
+            Url = url;
             ParentWeb = web;
             Title = title;
             Template = template;
@@ -133,6 +144,7 @@ namespace Microsoft.SharePoint
         }
 
         internal string Template { get; }
+        internal string Url { get; }
         public SPWeb ParentWeb { get; }
         public string Title { get; set; }
         public SPView DefaultView => new SPView();

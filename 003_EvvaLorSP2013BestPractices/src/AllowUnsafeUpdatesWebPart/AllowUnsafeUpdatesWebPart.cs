@@ -20,7 +20,7 @@ namespace EvvaLor.SP2013.BestPractices.AllowUnsafeUpdatesWebPart
             try
             {
                 web.AllowUnsafeUpdates = true;
-                SPList list = web.Lists["Sample Contacts"];
+                SPList list = web.GetList(web.ServerRelativeUrl + "/Lists/Sample Contacts");
                 list.Title += "changed";
                 list.Update();
             }
