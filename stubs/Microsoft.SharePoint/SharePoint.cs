@@ -27,8 +27,8 @@ namespace Microsoft.SharePoint
             // The host name is ignored: /sites/<name>/... opens the site <name>, any other path the root site.
             string[] path = new Uri(requestUrl).AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             string store = Environment.GetEnvironmentVariable("SP_STORE") ?? Path.Combine(Path.GetTempPath(), "sp_store");
-            ServerRelativeUrl = path.Length > 1 && path[0] == "sites" ? "/sites/" + path[1] : "";
-            Folder = Path.Combine(store, ServerRelativeUrl == "" ? "root" : "sites_" + path[1]);
+            ServerRelativeUrl = path.Length > 1 && path[0] == "sites" ? "/sites/" + path[1] : "/";
+            Folder = Path.Combine(store, ServerRelativeUrl == "/" ? "root" : "sites_" + path[1]);
             if (!Directory.Exists(Folder))
             {
                 Directory.CreateDirectory(Folder);
@@ -69,13 +69,13 @@ namespace Microsoft.SharePoint
         public SPSite Site { get; }
         public SPListCollection Lists { get; }
         public bool AllowUnsafeUpdates { get; set; }
-        public string ServerRelativeUrl => Site.ServerRelativeUrl == "" ? "/" : Site.ServerRelativeUrl;
+        public string ServerRelativeUrl => Site.ServerRelativeUrl;
         public SPUser CurrentUser => new SPUser(Site.LoginName);
 
         // A list's URL is given at its creation and stays when its title changes.
         public SPList GetList(string strUrl)
         {
-            return Lists.Find(l => Site.ServerRelativeUrl + "/" + l.Url == strUrl) ?? throw new FileNotFoundException("List '" + strUrl + "' does not exist.");
+            return Lists.Find(l => ServerRelativeUrl.TrimEnd('/') + "/" + l.Url == strUrl) ?? throw new FileNotFoundException("List '" + strUrl + "' does not exist.");
         }
 
         internal void CheckUpdate()
