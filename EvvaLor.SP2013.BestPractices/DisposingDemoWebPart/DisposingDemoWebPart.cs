@@ -59,8 +59,8 @@ namespace EvvaLor.SP2013.BestPractices.DisposingDemoWebPart
 
         private void MissingUsingOfSelfCreatedSiteWeb_Wrong()
         {
-            SPSite oSPWAC = new SPSite(Page.Request.Url.ToString());
-            SPWeb web = oSPWAC.OpenWeb();
+            SPSite site = new SPSite(Page.Request.Url.ToString());
+            SPWeb web = site.OpenWeb();
             SPList list = web.Lists["Documents"];
         }
 
